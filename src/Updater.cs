@@ -13,7 +13,8 @@ namespace Mankala
 {
     internal static class Updater
     {
-        private const string Base = "http://203.0.113.10:20000/update/";
+        private static readonly string Base =
+            Environment.GetEnvironmentVariable("MANKALA_UPDATE_URL") ?? "http://203.0.113.10:20000/update/";
         private static bool checking;
 
         public static void Cleanup()
