@@ -61,9 +61,9 @@ namespace Mankala
                 string version = Field(json, "version");
                 string sha = Field(json, "sha256");
                 string sig = Field(json, "sig");
-                long size; var upToDate = "У вас найновіша версія Манкали (1.0.1).";
-                var upToDateEn = "You have the latest version of Mancala (1.0.1).";
-                var upToDateTr = "Mangala’nın en yeni sürümü sizde (1.0.1).";
+                long size; var upToDate = "У вас найновіша версія Манкали (" + Program.Version + ").";
+                var upToDateEn = "You have the latest version of Mancala (" + Program.Version + ").";
+                var upToDateTr = "Mangala’nın en yeni sürümü sizde (" + Program.Version + ").";
                 // Missing fields or a size outside 1 to 50000000 bytes are treated as "no update",
                 // not as an error.
                 if (version == null || sha == null || sig == null || !long.TryParse(Field(json, "size"), out size) || size <= 0 || size > 50000000)
@@ -85,7 +85,7 @@ namespace Mankala
                 Version remote, local;
                 // The version is checked only after the signature, so an unsigned higher number is
                 // never offered.
-                if (!Version.TryParse(version, out remote) || !Version.TryParse("1.0.1", out local) || remote <= local)
+                if (!Version.TryParse(version, out remote) || !Version.TryParse(Program.Version, out local) || remote <= local)
                 {
                     if (manual && !form.IsDisposed) form.UpdateInfo(upToDate, upToDateEn, upToDateTr);
                     return;
@@ -116,7 +116,7 @@ namespace Mankala
         {
             var r = (HttpWebRequest)WebRequest.Create(url);
             r.Timeout = 8000; r.ReadWriteTimeout = 8000;
-            r.UserAgent = "Mankala/1.0.1 (r2)";
+            r.UserAgent = "Mankala/" + Program.Version + " (r2)";
             r.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
             using (var resp = r.GetResponse())
             using (var rd = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
@@ -133,7 +133,7 @@ namespace Mankala
         {
             var r = (HttpWebRequest)WebRequest.Create(url);
             r.Timeout = 15000; r.ReadWriteTimeout = 30000;
-            r.UserAgent = "Mankala/1.0.1 (r2)";
+            r.UserAgent = "Mankala/" + Program.Version + " (r2)";
             r.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
             using (var resp = r.GetResponse())
             using (var src = resp.GetResponseStream())
