@@ -54,7 +54,7 @@ namespace Mankala
             var d = new Dictionary<string, string>();
             try
             {
-                var src = File.Exists(Settings.FilePath) ? Settings.FilePath : Settings.MainPath;
+                var src = File.Exists(FilePath) ? FilePath : MainPath;
                 if (File.Exists(src))
                     foreach (var ln in File.ReadAllLines(src))
                     {
